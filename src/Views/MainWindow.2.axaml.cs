@@ -1,0 +1,407 @@
+using System;
+using System.Linq;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using AvaloniaEdit;
+using AvaloniaEdit.CodeCompletion;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Editing;
+using AvaloniaEdit.Rendering;
+using AvaloniaEdit.Search;
+using AvaloniaEdit.Highlighting;
+using DorvoVo.Controls;
+using DorvoVo.Models;
+using DorvoVo.Services;
+using DorvoVo.ViewModels;
+
+namespace DorvoVo.Views;
+
+public partial class MainWindow : Window
+{
+    // Track initialized editors
+    readonly HashSet<TextEditor> _initializedEditors = new();
+    /// <summary>
+    /// While an editor is in this set, capture is skipped so the restore's own caret and scroll
+    /// changes never overwrite the saved state.
+    /// </summary>
+    readonly HashSet<TextEditor> _restoringEditors = new();
+    /// <summary>
+    /// Set on detach and cleared only when tracking starts again; it blocks capture of the caret
+    /// and scroll resets that teardown causes.
+    /// </summary>
+    readonly HashSet<TextEditor> _detachingEditors = new();
+    /// <summary>
+    /// Makes subscribing and unsubscribing idempotent, so handlers are never attached twice or
+    /// removed when absent.
+    /// </summary>
+    readonly HashSet<TextEditor> _stateTrackingEditors = new();
+    
+    // Track open search panels for toggle behavior
+    readonly Dictionary<TextEditor, SearchPanel> _searchPanels = new();
+    
+    // Track bookmark margins for toggle and removal
+    readonly Dictionary<TextEditor, BookmarkMargin> _bookmarkMargins = new();
+    
+    // Track active (last focused) editor for menu/keyboard actions
+    TextEditor? _activeEditor;
+    
+    // Code completion popup
+    CompletionWindow? _completionWindow;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+
+    private void OnEditorTextChanged(object? sender, EventArgs e)
+    {
+        if (sender is not TextEditor editor) return;
+        
+        // Remove from restoring set now that content has been loaded
+        _restoringEditors.Remove(editor);
+
+        // Only the first text change wires up an editor. Later changes only clear the restoring
+        // flag.
+        if (!_initializedEditors.Contains(editor))
+        {
+            _initializedEditors.Add(editor);
+            
+            // Track which editor has focus for menu actions
+            editor.GotFocus += (s, args) => _activeEditor = editor;
+            editor.PointerPressed += (s, args) => _activeEditor = editor;
+            editor.ContextRequested += (s, args) => _activeEditor = editor;
+            
+            if (editor.DataContext is DocumentViewModel docVm)
+            {
+                _activeEditor = editor;
+                RestoreEditorState(editor, docVm);
+            }
+        }
+    }
+
+    private void RestoreEditorState(TextEditor editor, DocumentViewModel docVm)
+    {
+        // A CurrentLine below 1 means there is no saved position to restore.
+        if (editor.Document is null || docVm.CurrentLine < 1)
+        {
+            return;
+        }
+
+        CancelEditorStateTracking(editor);
+        _restoringEditors.Add(editor);
+        // Posted at Background so it runs after pending work for the newly loaded text.
+        editor.TextArea.Dispatcher.Post(() => ApplyEditorState(editor, docVm), global::Avalonia.Threading.DispatcherPriority.Background);
+    }
+
+    private void CancelEditorStateTracking(TextEditor editor)
+    {
+        if (!_stateTrackingEditors.Remove(editor))
+        {
+            return;
+        }
+
+        editor.TextArea.Caret.PositionChanged -= OnEditorCaretPositionChanged;
+        editor.PointerReleased -= OnEditorPointerReleased;
+        editor.KeyUp -= OnEditorKeyUp;
+        editor.TextArea.TextView.ScrollOffsetChanged -= OnEditorScrollOffsetChanged;
+    }
+
+    private void StartEditorStateTracking(TextEditor editor)
+    {
+        _detachingEditors.Remove(editor);
+        if (!_stateTrackingEditors.Add(editor))
+        {
+            return;
+        }
+
+        editor.TextArea.Caret.PositionChanged += OnEditorCaretPositionChanged;
+        editor.PointerReleased += OnEditorPointerReleased;
+        editor.KeyUp += OnEditorKeyUp;
+        editor.TextArea.TextView.ScrollOffsetChanged += OnEditorScrollOffsetChanged;
+    }
+
+    private void CaptureEditorState(TextEditor editor, DocumentViewModel docVm)
+    {
+        if (_restoringEditors.Contains(editor))
+        {
+            return;
+        }
+
+        if (_detachingEditors.Contains(editor))
+        {
+            return;
+        }
+
+        if (!editor.IsLoaded)
+        {
+            return;
+        }
+
+        var newLine = editor.TextArea.Caret.Line;
+        var newColumn = editor.TextArea.Caret.Column;
+        var newCaretOffset = editor.CaretOffset;
+
+        if (newLine <= 1 && docVm.CurrentLine > 1 && 
+            !editor.IsKeyboardFocusWithin && !editor.TextArea.IsFocused)
+        {
+            return;
+        }
+
+        docVm.CurrentLine = newLine;
+        docVm.CurrentColumn = newColumn;
+        docVm.CaretOffset = newCaretOffset;
+    }
+
+    private void CaptureEditorScroll(TextEditor editor, DocumentViewModel docVm)
+    {
+        if (_restoringEditors.Contains(editor))
+        {
+            return;
+        }
+
+        if (_detachingEditors.Contains(editor))
+        {
+            return;
+        }
+
+        if (!editor.IsLoaded)
+        {
+            return;
+        }
+
+        var newVerticalScroll = editor.TextArea.TextView.ScrollOffset.Y;
+        var newHorizontalScroll = editor.TextArea.TextView.ScrollOffset.X;
+
+        // Same rule for scrolling: a zero vertical offset is ignored unless the editor has focus,
+        // so an unfocused reset cannot wipe a saved non-zero offset.
+        if (newVerticalScroll <= 0 && docVm.VerticalOffset > 0 && 
+            !editor.IsKeyboardFocusWithin && !editor.TextArea.IsFocused)
+        {
+            return;
+        }
+
+        docVm.HorizontalOffset = newHorizontalScroll;
+        docVm.VerticalOffset = newVerticalScroll;
+    }
+
+    private void ApplyEditorState(TextEditor editor, DocumentViewModel docVm)
+    {
+        try
+        {
+            if (editor.Document is not null && docVm.CurrentLine > 0)
+            {
+                var lineCount = editor.Document.LineCount;
+                var line = Math.Clamp(docVm.CurrentLine, 1, Math.Max(1, lineCount));
+                var documentLine = editor.Document.GetLineByNumber(line);
+                // Column may be at most length + 1, which is the end of the line. A saved column
+                // 25 on a 10-character line becomes 11.
+                var column = Math.Clamp(docVm.CurrentColumn, 1, Math.Max(1, documentLine.Length + 1));
+
+                editor.TextArea.Caret.Line = line;
+                editor.TextArea.Caret.Column = column;
+                // Columns are 1-based, so offset = line start + column - 1. A line starting at
+                // offset 40 with column 11 gives 50.
+                editor.CaretOffset = Math.Min(documentLine.EndOffset, documentLine.Offset + column - 1);
+                editor.ScrollToLine(line);
+                
+                // A zero offset is not applied, leaving the position set by ScrollToLine.
+                if (docVm.VerticalOffset > 0)
+                {
+                    editor.ScrollToVerticalOffset(docVm.VerticalOffset);
+                }
+                if (docVm.HorizontalOffset > 0)
+                {
+                    editor.ScrollToHorizontalOffset(docVm.HorizontalOffset);
+                }
+
+                // If the saved scroll leaves the caret off-screen, this scrolls again and the
+                // caret wins.
+                editor.TextArea.Caret.BringCaretToView();
+            }
+        }
+        catch
+        {
+            // Ignore state restoration errors
+        }
+        finally
+        {
+            // Re-enable tracking after restoration completes
+            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                // Posted at Background rather than removed at once, so caret and scroll events
+                // raised by this restore still see the editor as restoring and are not captured.
+                _restoringEditors.Remove(editor);
+            }, global::Avalonia.Threading.DispatcherPriority.Background);
+        }
+    }
+
+    private void RestoreEditorStateWhenReady(TextEditor editor, DocumentViewModel docVm)
+    {
+        void RestoreNow()
+        {
+            // Applied twice at different priorities. ApplyEditorState clamps and can be repeated,
+            // so a second pass only sets the same state again.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), global::Avalonia.Threading.DispatcherPriority.Render);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), global::Avalonia.Threading.DispatcherPriority.Loaded);
+        }
+
+        // A height of 0 means the editor has not been laid out yet, so restoring waits for the
+        // first non-zero size.
+        if (editor.Bounds.Height > 0)
+        {
+            RestoreNow();
+            return;
+        }
+
+        EventHandler<Avalonia.Controls.SizeChangedEventArgs>? sizeHandler = null;
+        sizeHandler = (s, e) =>
+        {
+            if (e.NewSize.Height > 0)
+            {
+                // The handler removes itself, so the restore runs once per call.
+                editor.SizeChanged -= sizeHandler;
+                RestoreNow();
+            }
+        };
+
+        editor.SizeChanged += sizeHandler;
+    }
+
+    private void OnEditorDetached(object? sender, RoutedEventArgs args)
+    {
+        if (sender is TextEditor editor)
+        {
+            _detachingEditors.Add(editor);
+            _initializedEditors.Remove(editor);
+            _restoringEditors.Remove(editor);
+            _searchPanels.Remove(editor);
+            _bookmarkMargins.Remove(editor);
+            // Cleared so menu and keyboard actions never target a detached editor.
+            if (_activeEditor == editor)
+            {
+                _activeEditor = null;
+            }
+        }
+    }
+
+    private void OnEditorKeyUp(object? sender, KeyEventArgs args)
+    {
+        if (sender is TextEditor editor)
+        {
+            // Trigger snippet expansion on Tab key
+            if (args.Key == Key.Tab && args.KeyModifiers == KeyModifiers.None)
+            {
+                if (TryExpandSnippet(editor))
+                {
+                    args.Handled = true;
+                }
+            }
+            // Trigger completion manually with Ctrl+Space
+            else if (args.Key == Key.Space && args.KeyModifiers.HasFlag(KeyModifiers.Control))
+            {
+                ShowCompletionWindow(editor);
+                args.Handled = true;
+            }
+        }
+    }
+
+    private void OnEditorTextInput(object? sender, TextInputEventArgs args)
+    {
+        if (sender is not TextEditor editor) return;
+
+        // Show completion window when typing '.'
+        if (args.Text == ".")
+        {
+            ShowCompletionWindow(editor);
+        }
+    }
+
+    private void OnEditorPointerMoved(object? sender, PointerEventArgs args)
+    {
+        if (sender is not TextEditor editor) return;
+
+        // Check if Control is pressed, in which case show hand cursor when hovering a definable symbol
+        if (args.KeyModifiers.HasFlag(KeyModifiers.Control))
+        {
+            var pos = editor.GetPositionFromPoint(args.GetPosition(editor));
+            if (pos.HasValue)
+            {
+                var offset = editor.Document.GetOffset(pos.Value.Line, pos.Value.Column);
+                var word = GetWordAtOffset(editor.Document, offset);
+                if (!string.IsNullOrEmpty(word))
+                {
+                    editor.Cursor = HandCursor;
+                    return;
+                }
+            }
+        }
+        editor.Cursor = IbeamCursor;
+    }
+
+    private void OnEditorPointerPressed(object? sender, PointerPressedEventArgs args)
+    {
+        if (sender is not TextEditor editor) return;
+
+        _activeEditor = editor;
+
+        // Check if Control is pressed for "Go to Definition" using custom behavior
+        if (args.KeyModifiers.HasFlag(KeyModifiers.Control) && args.GetCurrentPoint(editor).Properties.IsLeftButtonPressed)
+        {
+            var pos = editor.GetPositionFromPoint(args.GetPosition(editor));
+            if (pos.HasValue)
+            {
+                var offset = editor.Document.GetOffset(pos.Value.Line, pos.Value.Column);
+                var word = GetWordAtOffset(editor.Document, offset);
+                if (!string.IsNullOrEmpty(word))
+                {
+                    if (DataContext is MainViewModel vm && editor.DataContext is DocumentViewModel docVm)
+                    {
+                        // Marked handled before the lookup starts, which is not awaited, so the
+                        // press gets no further default handling.
+                        args.Handled = true;
+                        HandleGoToDefinitionAsync(vm, editor, word, docVm);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Created once and shared, so no cursor is allocated on each pointer move.
+    /// </summary>
+    private static readonly Cursor HandCursor = new Cursor(StandardCursorType.Hand);
+    private static readonly Cursor IbeamCursor = new Cursor(StandardCursorType.Ibeam);
+
+    private static string GetWordAtOffset(TextDocument document, int offset)
+    {
+        // An offset equal to TextLength is allowed and means the end of the document.
+        if (offset < 0 || offset > document.TextLength) return string.Empty;
+        if (offset > 0 && offset == document.TextLength && char.IsLetterOrDigit(document.GetCharAt(offset - 1))) offset--;
+        
+        // Word characters are letters, digits and '_'. In "foo_bar1.baz", any offset from the 'f'
+        // up to the '.' returns "foo_bar1". An offset between two non-word characters returns an
+        // empty string.
+        int start = offset;
+        while (start > 0 && (char.IsLetterOrDigit(document.GetCharAt(start - 1)) || document.GetCharAt(start - 1) == '_')) start--;
+        
+        int end = offset;
+        while (end < document.TextLength && (char.IsLetterOrDigit(document.GetCharAt(end)) || document.GetCharAt(end) == '_')) end++;
+        
+        return document.GetText(start, end - start);
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace DorvoVo.Views;
+
+public partial class MainWindow : Window
+{
+}
