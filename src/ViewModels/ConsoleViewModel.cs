@@ -26,9 +26,17 @@ public partial class ConsoleViewModel : ViewModelBase
     [ObservableProperty]
     private bool _isCompilerMode = false;
 
+    [ObservableProperty]
+    private string _title = "Terminal";
+
+    [ObservableProperty]
+    private bool _isActive;
+
     #endregion
 
     public event Action<JavaCompilerError> CompilerErrorReceived;
+
+    public IProcessService ProcessService => _processService;
 
     public ConsoleViewModel(IProcessService processService, IJavaDiagnosticService diagnosticService)
     {

@@ -33,40 +33,11 @@ namespace DorvoVo.Views;
 
 public partial class MainWindow : Window
 {
-    // Track initialized editors
-    readonly HashSet<TextEditor> _initializedEditors = new();
-    /// <summary>
-    /// While an editor is in this set, capture is skipped so the restore's own caret and scroll
-    /// changes never overwrite the saved state.
-    /// </summary>
-    readonly HashSet<TextEditor> _restoringEditors = new();
-    /// <summary>
-    /// Set on detach and cleared only when tracking starts again; it blocks capture of the caret
-    /// and scroll resets that teardown causes.
-    /// </summary>
-    readonly HashSet<TextEditor> _detachingEditors = new();
     /// <summary>
     /// Makes subscribing and unsubscribing idempotent, so handlers are never attached twice or
     /// removed when absent.
     /// </summary>
     readonly HashSet<TextEditor> _stateTrackingEditors = new();
-    
-    // Track open search panels for toggle behavior
-    readonly Dictionary<TextEditor, SearchPanel> _searchPanels = new();
-    
-    // Track bookmark margins for toggle and removal
-    readonly Dictionary<TextEditor, BookmarkMargin> _bookmarkMargins = new();
-    
-    // Track active (last focused) editor for menu/keyboard actions
-    TextEditor? _activeEditor;
-    
-    // Code completion popup
-    CompletionWindow? _completionWindow;
-
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
 
     private void OnEditorTextChanged(object? sender, EventArgs e)
     {
@@ -92,20 +63,6 @@ public partial class MainWindow : Window
                 RestoreEditorState(editor, docVm);
             }
         }
-    }
-
-    private void RestoreEditorState(TextEditor editor, DocumentViewModel docVm)
-    {
-        // A CurrentLine below 1 means there is no saved position to restore.
-        if (editor.Document is null || docVm.CurrentLine < 1)
-        {
-            return;
-        }
-
-        CancelEditorStateTracking(editor);
-        _restoringEditors.Add(editor);
-        // Posted at Background so it runs after pending work for the newly loaded text.
-        editor.TextArea.Dispatcher.Post(() => ApplyEditorState(editor, docVm), global::Avalonia.Threading.DispatcherPriority.Background);
     }
 
     private void CancelEditorStateTracking(TextEditor editor)
@@ -381,27 +338,20 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>
-    /// Created once and shared, so no cursor is allocated on each pointer move.
-    /// </summary>
-    private static readonly Cursor HandCursor = new Cursor(StandardCursorType.Hand);
-    private static readonly Cursor IbeamCursor = new Cursor(StandardCursorType.Ibeam);
-
-    private static string GetWordAtOffset(TextDocument document, int offset)
+    private void OnEditorCaretPositionChanged(object? sender, EventArgs e)
     {
-        // An offset equal to TextLength is allowed and means the end of the document.
-        if (offset < 0 || offset > document.TextLength) return string.Empty;
-        if (offset > 0 && offset == document.TextLength && char.IsLetterOrDigit(document.GetCharAt(offset - 1))) offset--;
-        
-        // Word characters are letters, digits and '_'. In "foo_bar1.baz", any offset from the 'f'
-        // up to the '.' returns "foo_bar1". An offset between two non-word characters returns an
-        // empty string.
-        int start = offset;
-        while (start > 0 && (char.IsLetterOrDigit(document.GetCharAt(start - 1)) || document.GetCharAt(start - 1) == '_')) start--;
-        
-        int end = offset;
-        while (end < document.TextLength && (char.IsLetterOrDigit(document.GetCharAt(end)) || document.GetCharAt(end) == '_')) end++;
-        
-        return document.GetText(start, end - start);
+        var editor = _stateTrackingEditors.FirstOrDefault(ed => ed.TextArea.Caret == sender);
+        if (editor?.DataContext is DocumentViewModel docVm) CaptureEditorState(editor, docVm);
+    }
+
+    private void OnEditorPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (sender is TextEditor editor && editor.DataContext is DocumentViewModel docVm) CaptureEditorState(editor, docVm);
+    }
+
+    private void OnEditorScrollOffsetChanged(object? sender, EventArgs e)
+    {
+        var editor = _stateTrackingEditors.FirstOrDefault(ed => ed.TextArea.TextView == sender);
+        if (editor?.DataContext is DocumentViewModel docVm) CaptureEditorScroll(editor, docVm);
     }
 }

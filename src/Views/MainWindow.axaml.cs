@@ -90,7 +90,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         // This is fire-and-forget, so the returned task is not awaited.
         _goToDefinitionHandler = () => _ = ExecuteGoToDefinitionAsync();
 
-        _compilerErrorNavHandler = OnCompilerErrorNavigationRequested;
+        _compilerErrorNavHandler = JumpToError;
 
         _vmPropertyChangedHandler = (s, args) =>
         {
@@ -119,6 +119,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         _themeChangedHandler = (s, e) => UpdateSyntaxHighlightingTheme();
 
         InitializeComponent();
+        ProjectTreeView.ItemTemplate = new Avalonia.Controls.Templates.FuncTreeDataTemplate<FileSystemItemViewModel>((_, _) => BuildTreeItem(), item => item.Children!);
         LoadHighlighting();
         InitializeKeyChords();
         InitializeDragDrop();
@@ -598,7 +599,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         // it runs once.
         if (bounds.Height > 0)
         {
-            RestoreStateInternal();
+            ApplyEditorState(editor, docVm);
         }
         else
         {
@@ -606,7 +607,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             sizeHandler = (s, e) =>
             {
                 editor.SizeChanged -= sizeHandler;
-                RestoreStateInternal();
+                ApplyEditorState(editor, docVm);
             };
             editor.SizeChanged += sizeHandler;
         }

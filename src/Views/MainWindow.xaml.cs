@@ -25,11 +25,6 @@ namespace DorvoVo.Views
 {
     public partial class MainWindow : Window
     {
-        private static readonly Regex IndentRegex = new(@"^\s*", RegexOptions.Compiled);
-        private static readonly Regex WordAtEndRegex = new(@"([A-Za-z0-9_]+)$", RegexOptions.Compiled);
-        private static readonly Cursor HandCursor = new(StandardCursorType.Hand);
-        private static readonly Cursor IbeamCursor = new(StandardCursorType.Ibeam);
-
         private void JumpToError(JavaCompilerError err)
         {
             JumpToLine(err.LineNumber);

@@ -1,0 +1,6 @@
+namespace DorvoVo.Services;
+
+public interface ICodeFormatterService
+{
+    string FormatCode(string sourceCode, string indentation = "    ");
+}

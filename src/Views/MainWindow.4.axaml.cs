@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace DorvoVo.Views;
-
-public partial class MainWindow : Window
-{
-}
