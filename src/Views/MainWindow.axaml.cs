@@ -596,10 +596,11 @@ public partial class MainWindow : Avalonia.Controls.Window
         var bounds = editor.Bounds;
         // A height of 0 means the editor has not been laid out yet, and setting scroll then would
         // not stick. Restoring waits for the first SizeChanged, and the handler removes itself so
-        // it runs once.
+        // it runs once. A laid-out editor is restored after the pending binding work, so a
+        // document just bound has replaced the previous one first.
         if (bounds.Height > 0)
         {
-            ApplyEditorState(editor, docVm);
+            Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), DispatcherPriority.Loaded);
         }
         else
         {
@@ -686,21 +687,26 @@ public partial class MainWindow : Avalonia.Controls.Window
 
     private void MenuCut_Click(object sender, RoutedEventArgs e)
     {
+        // The open menu holds the focus, and the editor acts only while focused.
+        _activeEditor?.TextArea.Focus();
         _activeEditor?.Cut();
     }
 
     private void MenuCopy_Click(object sender, RoutedEventArgs e)
     {
+        _activeEditor?.TextArea.Focus();
         _activeEditor?.Copy();
     }
 
     private void MenuPaste_Click(object sender, RoutedEventArgs e)
     {
+        _activeEditor?.TextArea.Focus();
         _activeEditor?.Paste();
     }
 
     private void MenuSelectAll_Click(object sender, RoutedEventArgs e)
     {
+        _activeEditor?.TextArea.Focus();
         _activeEditor?.SelectAll();
     }
 }
