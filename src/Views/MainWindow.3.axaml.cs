@@ -33,8 +33,8 @@ public partial class MainWindow : Window
         menu.Items.Add(TreeMenuItem("Nueva Interfaz", new Binding("Owner.NewInterfaceCommand")));
         menu.Items.Add(TreeMenuItem("Nueva Carpeta", new Binding("Owner.NewFolderCommand")));
         menu.Items.Add(new Separator());
-        menu.Items.Add(TreeMenuItem("Renombrar (F2)", new Binding("Owner.RenameCommand")));
-        menu.Items.Add(TreeMenuItem("Eliminar", new Binding("Owner.DeleteCommand")));
+        menu.Items.Add(TreeMenuItem("Renombrar (F2)", new Binding("Owner.RenameItemCommand")));
+        menu.Items.Add(TreeMenuItem("Eliminar", new Binding("Owner.DeleteSelectedItemCommand")));
         // The only item bound to the window's view model instead of the row's Owner, so adding a
         // library does not depend on which row was clicked.
         menu.Items.Add(TreeMenuItem("Añadir Librería (.jar)...", WindowViewModel("AddLibraryCommand")));

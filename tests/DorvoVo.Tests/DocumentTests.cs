@@ -122,7 +122,7 @@ public class DocumentTests
         StackPanel header = TabHeader(session, "Main.java");
 
         session.Choose(header, "📋 Copiar ruta completa");
-        Assert.Equal(session.PathOf("Main.java"), await session.Window.Clipboard!.GetTextAsync());
+        Assert.Equal(session.PathOf("Main.java"), await Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(session.Window.Clipboard!));
 
         var opened = Path.Combine(session.Root, "opened.txt");
         var fakeOpener = Path.Combine(session.Root, "xdg-open");

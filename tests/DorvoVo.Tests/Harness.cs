@@ -140,16 +140,22 @@ public sealed class Session : IDisposable
     public static void Click(Control control) => control.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>
-    /// Presses and releases the left mouse button over the middle of the control.
+    /// Presses and releases the left mouse button over the control.
     /// </summary>
     public void Tap(Control control, RawInputModifiers modifiers = RawInputModifiers.None)
     {
+        // Two taps closer than the double-click time would be one double click.
+        System.Threading.Thread.Sleep(Math.Max(0, 600 - (int)_sinceTap.ElapsedMilliseconds));
+        _sinceTap.Restart();
         Pump();
-        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), Window)!.Value;
+        // Above the middle, clear of a scroll bar laid over the bottom of a list.
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 4), Window)!.Value;
         Window.MouseDown(point, MouseButton.Left, modifiers);
         Window.MouseUp(point, MouseButton.Left, modifiers);
         Pump();
     }
+
+    private readonly Stopwatch _sinceTap = Stopwatch.StartNew();
 
     public void Keys(Key key, RawInputModifiers modifiers = RawInputModifiers.None)
     {
@@ -158,11 +164,15 @@ public sealed class Session : IDisposable
     }
 
     /// <summary>
-    /// Opens the control's context menu and returns its item with that header.
+    /// Right-clicks the control, opening its context menu, and returns the item with that header.
     /// </summary>
     public MenuItem MenuItem(Control owner, string header)
     {
-        owner.ContextMenu!.Open(owner);
+        var point = owner.TranslatePoint(new Point(owner.Bounds.Width / 2, owner.Bounds.Height / 4), Window)!.Value;
+        Window.MouseDown(point, MouseButton.Right);
+        Window.MouseUp(point, MouseButton.Right);
+        Pump();
+        if (!owner.ContextMenu!.IsOpen) owner.ContextMenu.Open(owner);
         Pump();
         return owner.ContextMenu.GetLogicalDescendants().OfType<MenuItem>().First(m => m.Header as string == header);
     }
