@@ -499,6 +499,9 @@ namespace DorvoVo.Views
             if (_completionWindow != null) return;
 
             _completionWindow = new CompletionWindow(editor.TextArea);
+            // The word typed before the caret is the prefix that the chosen entry replaces.
+            var caretLine = editor.Document.GetLineByOffset(editor.CaretOffset);
+            _completionWindow.StartOffset -= WordAtEndRegex.Match(editor.Document.GetText(caretLine.Offset, editor.CaretOffset - caretLine.Offset)).Length;
             _completionWindow.Closed += (s, e) => {
                 _completionWindow = null;
             };
