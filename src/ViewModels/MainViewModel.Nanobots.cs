@@ -125,8 +125,11 @@ public partial class MainViewModel
         }
     }
 
-    private static string WithCode(string instruction, DocumentViewModel doc) =>
-        $"{instruction}\n\nArchivo {doc.FileName}:\n```java\n{doc.Document.Text}\n```";
+    private static string WithCode(string instruction, DocumentViewModel doc)
+    {
+        var code = doc.Document.Text;
+        return $"{instruction}\n\nArchivo {doc.FileName}:\n```java\n{code}{(code.EndsWith('\n') ? "" : "\n")}```";
+    }
 
     /// <summary>
     /// Puts the answer's java block into the document; false when the answer has none.
@@ -140,7 +143,7 @@ public partial class MainViewModel
             Log(agent, "⚠ La respuesta no trae un bloque de código java");
             return false;
         }
-        ApplyText(doc, block.Groups["code"].Value.TrimEnd('\n'));
+        ApplyText(doc, block.Groups["code"].Value);
         Log(agent, $"✅ Código aplicado a {doc.FileName}");
         return true;
     }
