@@ -63,7 +63,7 @@ public class JavaTests
         await vm.OpenFileFromPathAsync(session.PathOf("Other.java"));
 
         session.Keys(Key.F6);
-        await Session.Until(() => vm.SelectedDocument!.FileName == "Main.java" && vm.SelectedDocument.HasErrors);
+        await Session.Until(() => vm.SelectedDocument!.FileName == "Main.java" && vm.SelectedDocument.HasErrors && Output(session).Contains("[Proceso terminado"));
         var main = vm.SelectedDocument!;
         Assert.True(main.HasError(3));
         Assert.Contains("Main.java (Línea 3): incompatible types", Output(session));

@@ -167,8 +167,8 @@ public class NanobotTests
         dialogs.Inputs.Enqueue("Imprimir Hola");
         session.Tap(session.Named<Button>("AutoPilotBtn"));
         await Logged(session, 0, "🏁 Misión completada");
+        await Session.Until(() => vm.ActiveTerminal.OutputText.Contains("[Proceso terminado con código 0]"));
         Assert.Contains("Hola\n", vm.ActiveTerminal.OutputText);
-        Assert.Contains("[Proceso terminado con código 0]", vm.ActiveTerminal.OutputText);
     }
 
     [AvaloniaFact]
