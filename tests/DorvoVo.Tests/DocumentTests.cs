@@ -23,13 +23,8 @@ public class DocumentTests
     /// <summary>
     /// The program started on a project of Main.java and Other.java, with Main.java open.
     /// </summary>
-    public static async Task<Session> Start(string extra = "", ScriptedDialogs? dialogs = null)
-    {
-        var session = new Session("{\"LastOpenedFolder\": \"{PROJECT}\", \"LastOpenedFile\": \"{PROJECT}/Main.java\"" + extra + "}", dialogs,
-            ("Main.java", MainJava), ("Other.java", OtherJava));
-        await Session.Until(() => session.Vm.SelectedDocument != null);
-        return session;
-    }
+    public static Task<Session> Start(string extra = "", ScriptedDialogs? dialogs = null) =>
+        Session.Open(extra, dialogs, ("Main.java", MainJava), ("Other.java", OtherJava));
 
     public static TabItem Tab(Session session, string fileName) =>
         session.Find<TabItem>(t => t.DataContext is DocumentViewModel d && d.FileName == fileName);

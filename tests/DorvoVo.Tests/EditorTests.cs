@@ -39,9 +39,7 @@ public class EditorTests
 
     private static async Task<(Session, TextEditor)> Start(string code)
     {
-        var session = new Session("{\"LastOpenedFolder\": \"{PROJECT}\", \"LastOpenedFile\": \"{PROJECT}/Shapes.java\"}", null,
-            ("Shapes.java", code), ("Punto.java", Punto));
-        await Session.Until(() => session.Vm.SelectedDocument != null);
+        var session = await Session.Open("", null, ("Shapes.java", code), ("Punto.java", Punto));
         var editor = session.Editor();
         editor.TextArea.Focus();
         return (session, editor);

@@ -30,8 +30,7 @@ public class GeneratorTests
 
     private static async Task<(Session, TextEditor)> Start(string code, IDialogService? dialogs = null)
     {
-        var session = new Session("{\"LastOpenedFolder\": \"{PROJECT}\", \"LastOpenedFile\": \"{PROJECT}/Persona.java\"}", dialogs, ("Persona.java", code));
-        await Session.Until(() => session.Vm.SelectedDocument != null);
+        var session = await Session.Open("", dialogs, ("Persona.java", code));
         var editor = session.Editor();
         editor.TextArea.Focus();
         return (session, editor);

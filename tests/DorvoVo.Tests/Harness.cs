@@ -94,7 +94,7 @@ public class ScriptedDialogs : IDialogService
 /// </summary>
 public sealed class Session : IDisposable
 {
-    public Session(string? settingsJson = null, IDialogService? dialogs = null, params (string Name, string Text)[] files)
+    public Session(string settingsJson, IDialogService? dialogs, params (string Name, string Text)[] files)
     {
         Root = Path.Combine(Path.GetTempPath(), "dorvovo-test-" + Guid.NewGuid().ToString("N")[..8]);
         Project = Path.Combine(Root, "proj");
@@ -105,12 +105,22 @@ public sealed class Session : IDisposable
             File.WriteAllText(Path.Combine(Project, name), text);
         }
         SettingsPath = Path.Combine(Root, "settings.json");
-        File.WriteAllText(SettingsPath, (settingsJson ?? "{\"LastOpenedFolder\": \"{PROJECT}\"}").Replace("{PROJECT}", Project));
+        File.WriteAllText(SettingsPath, settingsJson.Replace("{PROJECT}", Project));
         Dialogs = dialogs ?? new ScriptedDialogs();
         Window = App.CreateMainWindow(new SettingsService(SettingsPath), Dialogs);
         TestAppBuilder.Lifetime.MainWindow = Window;
         Window.Show();
         Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>
+    /// The program started on a project of these files, with the first one open.
+    /// </summary>
+    public static async Task<Session> Open(string extraSettings, IDialogService? dialogs, params (string Name, string Text)[] files)
+    {
+        var session = new Session($"{{\"LastOpenedFolder\": \"{{PROJECT}}\", \"LastOpenedFile\": \"{{PROJECT}}/{files[0].Name}\"{extraSettings}}}", dialogs, files);
+        await Until(() => session.Vm.SelectedDocument != null);
+        return session;
     }
 
     public string Root { get; }

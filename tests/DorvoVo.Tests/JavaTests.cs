@@ -25,13 +25,8 @@ public class JavaTests
     /// <summary>
     /// The program on a project whose Main.java holds the given code, with Main.java open.
     /// </summary>
-    private static async Task<Session> Start(string main, ScriptedDialogs? dialogs = null)
-    {
-        var session = new Session("{\"LastOpenedFolder\": \"{PROJECT}\", \"LastOpenedFile\": \"{PROJECT}/Main.java\"}", dialogs,
-            ("Main.java", main), ("Other.java", DocumentTests.OtherJava));
-        await Session.Until(() => session.Vm.SelectedDocument != null);
-        return session;
-    }
+    private static Task<Session> Start(string main, ScriptedDialogs? dialogs = null) =>
+        Session.Open("", dialogs, ("Main.java", main), ("Other.java", DocumentTests.OtherJava));
 
     private static string Output(Session session) => session.Vm.ActiveTerminal.OutputText;
 
