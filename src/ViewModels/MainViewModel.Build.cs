@@ -101,6 +101,12 @@ public partial class MainViewModel
         !string.IsNullOrEmpty(Explorer.RootPath) && IsUnder(filePath, Explorer.RootPath) ? Explorer.RootPath : Path.GetDirectoryName(filePath)!;
 
     /// <summary>
+    /// The .java files of the project, or only those beside the file when it is outside the project.
+    /// </summary>
+    private string[] JavaSources(string root) =>
+        Directory.GetFiles(root, "*.java", SamePath(root, Explorer.RootPath) ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+
+    /// <summary>
     /// The compiled classes (when asked) and the jars under the project's lib/.
     /// </summary>
     private static string ClassPath(string root, bool withClasses)
@@ -135,7 +141,7 @@ public partial class MainViewModel
             await SaveDocumentAsync(dirty);
 
         var root = ProjectRootFor(doc.FilePath!);
-        var sources = Directory.GetFiles(root, "*.java", SearchOption.AllDirectories).ToList();
+        var sources = JavaSources(root);
         foreach (var d in Documents) d.ClearErrors();
         LastCompileErrors.Clear();
 
@@ -143,7 +149,7 @@ public partial class MainViewModel
         IsTerminalDashboardActive = false;
         terminal.Clear();
         terminal.IsCompilerMode = true;
-        terminal.AppendOutput($"🔨 Compilando {sources.Count} archivo(s) de {root}...\n");
+        terminal.AppendOutput($"🔨 Compilando {sources.Length} archivo(s) de {root}...\n");
         StatusMessage = $"🔨 Compilando {doc.FileName}...";
 
         var args = new List<string> { "-encoding", "UTF-8", "-d", Path.Combine(root, "bin") };

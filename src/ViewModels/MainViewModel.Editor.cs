@@ -134,7 +134,7 @@ public partial class MainViewModel
         var root = !string.IsNullOrEmpty(docVm.FilePath) ? ProjectRootFor(docVm.FilePath) : Explorer.RootPath;
         if (def == null && Directory.Exists(root))
         {
-            foreach (var file in Directory.EnumerateFiles(root, "*.java", SearchOption.AllDirectories).Where(f => !SamePath(f, docVm.FilePath)))
+            foreach (var file in JavaSources(root).Where(f => !SamePath(f, docVm.FilePath)))
             {
                 var open = Documents.FirstOrDefault(d => SamePath(d.FilePath, file));
                 def = FindDefinition(symbol, open?.Document.Text ?? await File.ReadAllTextAsync(file), Path.GetFullPath(file));

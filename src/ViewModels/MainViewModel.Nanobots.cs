@@ -252,7 +252,7 @@ public partial class MainViewModel
     public async Task ExplainProjectAsync()
     {
         var root = Explorer.RootPath;
-        var files = Directory.Exists(root) ? Directory.GetFiles(root, "*.java", SearchOption.AllDirectories) : Array.Empty<string>();
+        var files = Directory.Exists(root) ? JavaSources(root!) : Array.Empty<string>();
         if (files.Length == 0)
         {
             AddChat("⚠ Sistema", "No hay archivos .java en el proyecto abierto.", false);
