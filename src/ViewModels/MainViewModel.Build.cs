@@ -117,6 +117,19 @@ public partial class MainViewModel
         return string.Join(Path.PathSeparator, entries);
     }
 
+    /// <summary>
+    /// Shows the active terminal, cleared, in compiler or program mode, starting with the header.
+    /// </summary>
+    private ConsoleViewModel ShowClearedTerminal(bool compilerMode, string header)
+    {
+        var terminal = ActiveTerminal;
+        IsTerminalDashboardActive = false;
+        terminal.Clear();
+        terminal.IsCompilerMode = compilerMode;
+        terminal.AppendOutput(header + "\n");
+        return terminal;
+    }
+
     [RelayCommand]
     private Task Build() => BuildAsync();
 
@@ -145,11 +158,7 @@ public partial class MainViewModel
         foreach (var d in Documents) d.ClearErrors();
         LastCompileErrors.Clear();
 
-        var terminal = ActiveTerminal;
-        IsTerminalDashboardActive = false;
-        terminal.Clear();
-        terminal.IsCompilerMode = true;
-        terminal.AppendOutput($"🔨 Compilando {sources.Length} archivo(s) de {root}...\n");
+        var terminal = ShowClearedTerminal(true, $"🔨 Compilando {sources.Length} archivo(s) de {root}...");
         StatusMessage = $"🔨 Compilando {doc.FileName}...";
 
         var args = new List<string> { "-encoding", "UTF-8", "-d", Path.Combine(root, "bin") };
@@ -224,11 +233,7 @@ public partial class MainViewModel
         var package = PackageRegex.Match(doc.Document.Text);
         if (package.Success) className = package.Groups[1].Value + "." + className;
 
-        var terminal = ActiveTerminal;
-        IsTerminalDashboardActive = false;
-        terminal.Clear();
-        terminal.IsCompilerMode = false;
-        terminal.AppendOutput($"▶ Ejecutando {className}...\n");
+        var terminal = ShowClearedTerminal(false, $"▶ Ejecutando {className}...");
         StatusMessage = $"▶ Ejecutando {className}";
         try
         {
