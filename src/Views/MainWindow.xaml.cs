@@ -85,6 +85,7 @@ namespace DorvoVo.Views
                 }
                 else if (e.Key == Key.Enter)
                 {
+                    e.Handled = true;
                     if (vm.Explorer.SelectedItem is FileItemViewModel file) vm.OpenFileFromPathAsync(file.Path);
                     else if (vm.Explorer.SelectedItem is DirectoryItemViewModel dir) dir.IsExpanded = !dir.IsExpanded;
                 }
@@ -192,7 +193,9 @@ namespace DorvoVo.Views
             var treeView = this.FindControl<TreeView>("ProjectTreeView");
             if (treeView != null)
             {
-                treeView.AddHandler(InputElement.PointerPressedEvent, TreeView_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+                treeView.AddHandler(InputElement.PointerPressedEvent, TreeView_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
+                // Tunnel, so Enter reaches this before the TreeViewItem folds the row's parent.
+                treeView.AddHandler(InputElement.KeyDownEvent, TreeView_KeyDown, RoutingStrategies.Tunnel);
                 treeView.AddHandler(InputElement.PointerMovedEvent, TreeView_PointerMoved, RoutingStrategies.Direct | RoutingStrategies.Bubble);
                 treeView.AddHandler(DragDrop.DragOverEvent, TreeView_DragOver, RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
                 treeView.AddHandler(DragDrop.DragLeaveEvent, TreeView_DragLeave, RoutingStrategies.Tunnel | RoutingStrategies.Bubble);

@@ -52,6 +52,7 @@ public class DocumentTests
         Assert.Equal("DorvoVo v248", session.Window.Title);
         Assert.Equal(session.Project, vm.Explorer.RootPath);
         Assert.Contains(vm.Explorer.Items[0].Children!, i => i.Name == "Other.java");
+        Assert.Equal(Avalonia.Media.Color.Parse("#e6edf3"), ((Avalonia.Media.ISolidColorBrush)session.Find<TextBlock>(t => t.Text == "Other.java").Foreground!).Color);
         Assert.Equal(session.PathOf("Main.java"), vm.SelectedDocument!.FilePath);
         Assert.Equal(MainJava, session.Editor().Text);
         Assert.Equal(new[] { "Terminal 1", "🤖 Nanobots" }, vm.TerminalTabs.Select(t => ((dynamic)t).Title).Cast<string>());
@@ -71,11 +72,13 @@ public class DocumentTests
         Assert.Equal("JavaLight", session.Editor().SyntaxHighlighting?.Name);
 
         vm.SelectedDocument = vm.Documents[0];
-        var tree = session.Named<TreeView>("ProjectTreeView");
-        tree.SelectedItem = vm.Explorer.Items[0].Children!.First(i => i.Name == "Other.java");
-        tree.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        var row = session.Find<TreeViewItem>(t => t.DataContext is FileSystemItemViewModel { Name: "Other.java" });
+        session.Named<TreeView>("ProjectTreeView").SelectedItem = row.DataContext;
+        row.Focus();
+        session.Keys(Key.Enter);
         await Session.Until(() => vm.SelectedDocument!.FileName == "Other.java");
         Assert.Equal(2, vm.Documents.Count);
+        Assert.True(((DirectoryItemViewModel)vm.Explorer.Items[0]).IsExpanded);
     }
 
     [AvaloniaFact]

@@ -28,21 +28,18 @@ public class ExplorerTests
         File.WriteAllText(session.PathOf("src/Util.java"), "public class Util {}\n");
         session.Vm.Explorer.Refresh();
         session.Find<Grid>(g => g.RowDefinitions.Count == 3 && g.RowDefinitions[2].Height.Value == 220).RowDefinitions[2].Height = new GridLength(600);
+        session.Find<Grid>(g => g.RowDefinitions.Count == 1 && g.RowDefinitions[0].Height.Value == 120).RowDefinitions[0].Height = new GridLength(400);
         session.Pump();
         return session;
     }
 
     /// <summary>
-    /// The navigator row of the item, scrolled to the top of the navigator as far as it goes.
+    /// The navigator row of the item.
     /// </summary>
     private static Control Row(Session session, string name)
     {
         session.Pump();
-        var row = session.Find<StackPanel>(p => p.ContextMenu != null && p.DataContext is FileSystemItemViewModel item && item.Name == name);
-        var viewer = session.Named<TreeView>("ProjectTreeView").FindAncestorOfType<ScrollViewer>()!;
-        viewer.Offset = new Vector(0, viewer.Offset.Y + row.TranslatePoint(default, viewer)!.Value.Y);
-        session.Pump();
-        return row;
+        return session.Find<StackPanel>(p => p.ContextMenu != null && p.DataContext is FileSystemItemViewModel item && item.Name == name);
     }
 
     private static FileSystemItemViewModel Item(Session session, string name) => (FileSystemItemViewModel)Row(session, name).DataContext!;
@@ -55,6 +52,21 @@ public class ExplorerTests
         session.Window.DragDrop(point, RawDragEventType.DragEnter, data, effects);
         session.Window.DragDrop(point, RawDragEventType.DragOver, data, effects);
         session.Window.DragDrop(point, RawDragEventType.Drop, data, effects);
+        session.Pump();
+    }
+
+    /// <summary>
+    /// Presses on the row, carries it with the left button down to the point and lets it go there.
+    /// </summary>
+    private static void Drag(Session session, Control row, Point to)
+    {
+        var from = Center(session, row);
+        session.Window.MouseDown(from, MouseButton.Left);
+        session.Window.MouseMove(from + new Point(0, 10), RawInputModifiers.LeftMouseButton);
+        session.Pump();
+        session.Window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        session.Pump();
+        session.Window.MouseUp(to, MouseButton.Left);
         session.Pump();
     }
 
@@ -101,6 +113,12 @@ public class ExplorerTests
         dialogs.Inputs.Enqueue("modelo");
         session.Choose(Row(session, "Util.java"), "Nueva Carpeta");
         await Session.Until(() => Directory.Exists(session.PathOf("src/modelo")));
+        dialogs.Inputs.Enqueue("modelo");
+        session.Choose(Row(session, "Util.java"), "Nueva Carpeta");
+        await Session.Until(() => vm.StatusMessage == "Ya existe la carpeta modelo");
+        dialogs.Inputs.Enqueue("nada/Cliente");
+        session.Choose(Row(session, "Util.java"), "Nueva Clase");
+        await Session.Until(() => vm.StatusMessage.StartsWith("No se pudo crear nada/Cliente.java"));
 
         dialogs.Inputs.Enqueue("  ");
         session.Choose(Row(session, "Util.java"), "Nueva Clase");
@@ -139,30 +157,37 @@ public class ExplorerTests
         dialogs.Inputs.Enqueue("lib2");
         session.Choose(Row(session, "src"), "Renombrar (F2)");
         await Session.Until(() => Directory.Exists(session.PathOf("lib2")));
+
+        dialogs.Inputs.Enqueue("proyecto");
+        session.Choose(Row(session, "proj"), "Renombrar (F2)");
+        await Session.Until(() => vm.Explorer.RootPath == Path.Combine(session.Root, "proyecto"));
+        Assert.Equal(vm.Explorer.RootPath, vm.Settings.LastOpenedFolder);
+        Assert.Contains(vm.Explorer.Items[0].Children!, i => i.Name == "lib2");
     }
 
     [AvaloniaFact]
-    public async Task Dropping_an_item_on_a_folder_a_file_or_empty_space_moves_it_and_its_tab_follows()
+    public async Task Dragging_a_row_onto_a_folder_a_file_or_empty_space_moves_it_and_its_tab_follows()
     {
         using var session = await Start(new ScriptedDialogs());
         var vm = session.Vm;
         var tree = session.Named<TreeView>("ProjectTreeView");
-        IDataTransfer Dragged(string path) { var data = new DataTransfer(); data.Add(DataTransferItem.CreateText(path)); return data; }
+        Directory.CreateDirectory(session.PathOf("docs"));
+        File.WriteAllText(session.PathOf("docs/Nota.java"), "class Nota {}");
+        vm.Explorer.Refresh();
 
-        Drop(session, Center(session, Row(session, "src")), Dragged(session.PathOf("Main.java")), DragDropEffects.Move);
+        Drag(session, Row(session, "Main.java"), Center(session, Row(session, "src")));
         await Session.Until(() => File.Exists(session.PathOf("src/Main.java")));
         Assert.Equal(session.PathOf("src/Main.java"), vm.SelectedDocument!.FilePath);
 
-        Directory.CreateDirectory(session.PathOf("docs"));
-        vm.Explorer.Refresh();
-        session.Pump();
+        Drag(session, Row(session, "docs"), Center(session, Row(session, "src")));
+        await Session.Until(() => File.Exists(session.PathOf("src/docs/Nota.java")));
+
         ((DirectoryItemViewModel)Item(session, "src")).IsExpanded = true;
-        session.Pump();
-        Drop(session, Center(session, Row(session, "Util.java")), Dragged(session.PathOf("docs")), DragDropEffects.Move);
-        await Session.Until(() => Directory.Exists(session.PathOf("src/docs")));
+        Drag(session, Row(session, "Other.java"), Center(session, Row(session, "Util.java")));
+        await Session.Until(() => File.Exists(session.PathOf("src/Other.java")));
 
         var below = tree.TranslatePoint(new Point(20, tree.Bounds.Height - 2), session.Window)!.Value;
-        Drop(session, below, Dragged(session.PathOf("src/Main.java")), DragDropEffects.Move);
+        Drag(session, Row(session, "Main.java"), below);
         await Session.Until(() => File.Exists(session.PathOf("Main.java")));
         Assert.Equal(session.PathOf("Main.java"), vm.SelectedDocument!.FilePath);
     }

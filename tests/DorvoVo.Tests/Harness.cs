@@ -10,8 +10,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
 using Avalonia.Interactivity;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.Rendering;
@@ -44,8 +46,24 @@ public class TestAppBuilder
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             // The headless session offers no lifetime of its own and the property is closed once
             // set up, so the field behind it is set before App finishes its setup.
-            .AfterSetup(builder => typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .SetValue(builder.Instance, Lifetime));
+            .AfterSetup(builder =>
+            {
+                typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(builder.Instance, Lifetime);
+                // Menus and drags as on a desktop: popups in windows of their own, outside the main
+                // window's visual tree, and drags that the pointer carries to the drop.
+                new HarmonyLib.Harmony("DorvoVo.Tests").Patch(HeadlessWindow.GetMethod("CreatePopup"), prefix: new HarmonyLib.HarmonyMethod(typeof(TestAppBuilder).GetMethod(nameof(CreatePopup))));
+                var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+                ((Dictionary<Type, Func<object>>)typeof(AvaloniaLocator).GetField("_registry", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(locator)!)[typeof(IPlatformDragSource)] =
+                    () => Activator.CreateInstance(typeof(Window).Assembly.GetType("Avalonia.Platform.InProcessDragSource")!, true)!;
+            });
+    }
+
+    private static readonly Type HeadlessWindow = typeof(AvaloniaHeadlessPlatform).Assembly.GetType("Avalonia.Headless.HeadlessWindowImpl")!;
+
+    public static bool CreatePopup(ref IPopupImpl __result)
+    {
+        __result = (IPopupImpl)Activator.CreateInstance(HeadlessWindow, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { true, PixelFormat.Bgra8888 }, null)!;
+        return false;
     }
 }
 

@@ -90,7 +90,15 @@ public partial class FileExplorerViewModel : ViewModelBase
             _main.StatusMessage = $"Ya existe {name}.java";
             return;
         }
-        await File.WriteAllTextAsync(path, $"public {kind} {name} {{\n\n}}\n");
+        try
+        {
+            await File.WriteAllTextAsync(path, $"public {kind} {name} {{\n\n}}\n");
+        }
+        catch (Exception ex)
+        {
+            _main.StatusMessage = $"No se pudo crear {name}.java: {ex.Message}";
+            return;
+        }
         Refresh();
         await _main.OpenFileFromPathAsync(path);
         _main.StatusMessage = $"Creado {name}.java";
@@ -107,6 +115,11 @@ public partial class FileExplorerViewModel : ViewModelBase
         }
         var name = (await _main.Dialogs.ShowInputDialogAsync("Nueva Carpeta"))?.Trim();
         if (string.IsNullOrEmpty(name)) return;
+        if (Directory.Exists(Path.Combine(folder, name)))
+        {
+            _main.StatusMessage = $"Ya existe la carpeta {name}";
+            return;
+        }
         Directory.CreateDirectory(Path.Combine(folder, name));
         Refresh();
         _main.StatusMessage = $"Carpeta creada: {name}";
