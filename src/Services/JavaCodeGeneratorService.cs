@@ -201,7 +201,7 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
             }
 
             builder.AppendLine();
-            builder.AppendLine("                + '}');");
+            builder.AppendLine("                + '}';");
         }
         builder.AppendLine("    }");
         builder.AppendLine();

@@ -28,7 +28,7 @@ namespace DorvoVo.Views
         private void JumpToError(JavaCompilerError err)
         {
             JumpToLine(err.LineNumber);
-            _activeEditor?.Focus();
+            _activeEditor?.TextArea.Focus();
         }
 
         private void ChordTimeoutTimer_Tick(object? sender, EventArgs e)
@@ -504,7 +504,8 @@ namespace DorvoVo.Views
             _completionWindow = new CompletionWindow(editor.TextArea);
             // The word typed before the caret is the prefix that the chosen entry replaces.
             var caretLine = editor.Document.GetLineByOffset(editor.CaretOffset);
-            _completionWindow.StartOffset -= WordAtEndRegex.Match(editor.Document.GetText(caretLine.Offset, editor.CaretOffset - caretLine.Offset)).Length;
+            var prefix = WordAtEndRegex.Match(editor.Document.GetText(caretLine.Offset, editor.CaretOffset - caretLine.Offset)).Value;
+            _completionWindow.StartOffset -= prefix.Length;
             _completionWindow.Closed += (s, e) => {
                 _completionWindow = null;
             };
@@ -569,13 +570,14 @@ namespace DorvoVo.Views
                 // order. The text is rescanned on every open.
                 var regex = new Regex(@"\b[A-Za-z_][A-Za-z0-9_]{2,}\b");
                 var matches = regex.Matches(text);
-                var symbols = matches.Select(m => m.Value).Distinct().Where(s => char.IsUpper(s[0])).Take(50);
+                var symbols = matches.Where(m => m.Index != _completionWindow.StartOffset).Select(m => m.Value).Distinct().Where(s => char.IsUpper(s[0])).Take(50);
                 foreach (var sym in symbols)
                 {
                     data.Add(new JavaCompletionData(sym, "Símbolo del proyecto/archivo", 5));
                 }
             }
 
+            if (prefix.Length > 0) _completionWindow.CompletionList.SelectItem(prefix);
             _completionWindow.Show();
         }
 
@@ -619,10 +621,12 @@ namespace DorvoVo.Views
                                         (!string.IsNullOrEmpty(d.FilePath) && string.Equals(Path.GetFileName(d.FilePath), targetFileName, StringComparison.OrdinalIgnoreCase)));
                                     if (doc != null)
                                     {
+                                        doc.CurrentLine = lineNumber;
+                                        doc.CurrentColumn = 1;
                                         vm.SelectedDocument = doc;
                                     }
                                     JumpToLine(lineNumber);
-                                    _activeEditor?.Focus();
+                                    _activeEditor?.TextArea.Focus();
                                 }
                             }
                         }

@@ -174,6 +174,7 @@ public class DocumentTests
         Session.Click(session.Find<Button>(b => b.Content as string == "💾 Guardar"));
         await Session.Until(() => !untitled.IsDirty);
         Assert.Equal("class Nuevo {}", File.ReadAllText(session.PathOf("Nuevo.java")));
+        Assert.Equal("", dialogs.InputDefaults.Single());
         Assert.Equal("Nuevo.java", vm.SelectedDocument!.FileName);
     }
 

@@ -94,14 +94,13 @@ public class EditorTests
         CompletionWindow? Popup() => (CompletionWindow?)typeof(DorvoVo.Views.MainWindow)
             .GetField("_completionWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(session.Window);
 
-        session.Window.KeyTextInput("Sys");
+        session.Window.KeyTextInput("Arr");
         session.Keys(Key.Space, RawInputModifiers.Control);
         var list = Popup()!.CompletionList;
-        session.Window.KeyTextInput("t");
         Assert.Contains(list.CompletionData, d => d.Text == "psvm");
-        Assert.Contains(list.CompletionData, d => d.Text == "ArrayList");
+        Assert.DoesNotContain(list.CompletionData, d => d.Text == "Arr");
         session.Keys(Key.Enter);
-        Assert.Contains("        System\n", editor.Text);
+        Assert.Contains("        ArrayList\n", editor.Text);
         Assert.Null(Popup());
 
         session.Window.KeyTextInput(".");

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
@@ -102,8 +104,12 @@ public class GeneratorTests
         Assert.Contains("    public Persona() {\n    }\n\n    public String getNombre()", editor.Text);
         Assert.Equal("🏗️ Constructor vacío generado", session.Vm.StatusMessage);
         Generate(session, editor, "📄 Generar toString()");
-        Assert.Contains("        return \"Persona{nombre='\" + nombre + '\\''\n                + \", edad=\" + edad\n                + \", activo=\" + activo\n                + \", inicial='\" + inicial + '\\''\n                + '}');", editor.Text);
+        Assert.Contains("        return \"Persona{nombre='\" + nombre + '\\''\n                + \", edad=\" + edad\n                + \", activo=\" + activo\n                + \", inicial='\" + inicial + '\\''\n                + '}';", editor.Text);
         var code = editor.Text;
+        File.WriteAllText(session.PathOf("Persona.java"), code);
+        File.WriteAllText(session.PathOf("Main.java"), "public class Main { public static void main(String[] a) { System.out.print(new Persona()); } }");
+        var java = Process.Start(new ProcessStartInfo("sh", new[] { "-c", "javac *.java && java Main" }) { WorkingDirectory = session.Project, RedirectStandardOutput = true })!;
+        Assert.StartsWith("Persona{nombre='null', edad=0, activo=false, inicial='", java.StandardOutput.ReadToEnd());
 
         Generate(session, editor, "🏗️ Generar Constructor Vacío");
         Generate(session, editor, "📄 Generar toString()");

@@ -76,6 +76,7 @@ public class ScriptedDialogs : IDialogService
     public Queue<bool> Confirmations { get; } = new();
     public Func<List<JavaFieldInfo>, List<JavaFieldInfo>?> FieldChoice { get; set; } = fields => fields;
     public List<string> Asked { get; } = new();
+    public List<string> InputDefaults { get; } = new();
 
     public Task<bool> ShowConfirmationDialogAsync(string title, string message, string confirmText = "Aceptar", string cancelText = "Cancelar")
     {
@@ -92,6 +93,7 @@ public class ScriptedDialogs : IDialogService
     public Task<string?> ShowInputDialogAsync(string title, string defaultValue = "")
     {
         Asked.Add(title);
+        InputDefaults.Add(defaultValue);
         return Task.FromResult(Inputs.Count > 0 ? Inputs.Dequeue() : null);
     }
 

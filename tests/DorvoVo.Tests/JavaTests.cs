@@ -131,11 +131,16 @@ public class JavaTests
         var vm = session.Vm;
         await vm.BuildAsync();
         await Session.Until(() => Output(session).Contains("(Línea 3)"));
+        Assert.True(session.Editor().TextArea.IsFocused);
+        session.Editor().TextArea.Caret.Line = 1;
         await vm.OpenFileFromPathAsync(session.PathOf("Other.java"));
 
         DoubleClickOutput(session, "Main.java (Línea 3)");
         Assert.Equal("Main.java", vm.SelectedDocument!.FileName);
-        await Session.Until(() => session.Editor().TextArea.Caret.Line == 3);
+        await Task.Delay(200);
+        session.Pump();
+        Assert.Equal(3, session.Editor().TextArea.Caret.Line);
+        Assert.True(session.Editor().TextArea.IsFocused);
     }
 
     [AvaloniaFact]

@@ -68,7 +68,7 @@ public class NanobotTests
         await Session.Until(() => session.Vm.Models.Count == 2);
         Assert.Equal(new object[] { Model, "qwen2.5-coder:latest" }, chatModels.Items);
         Assert.Equal(2, agentModels.ItemCount);
-        Assert.Equal(Model, agentModels.SelectedItem);
+        Assert.Equal((Model, Model), (agentModels.SelectedItem, chatModels.SelectedItem));
 
         dialogs.Inputs.Enqueue("");
         session.Tap(session.Named<Button>("InstallModelsBtn"));
@@ -217,6 +217,7 @@ public class NanobotTests
         var standIn = new StandIn();
         using var session = await Start(new ScriptedDialogs());
         var vm = session.Vm;
+        vm.Models.Add("fantasma");
         vm.ChatModel = "fantasma";
         await vm.SendChatAsync("hola");
         Assert.Equal("⚠ Sistema: Ollama respondió 404: model 'fantasma' not found", vm.ChatMessages.Last().Message);
