@@ -137,8 +137,6 @@ public class JavaTests
 
         DoubleClickOutput(session, "Main.java (Línea 3)");
         Assert.Equal("Main.java", vm.SelectedDocument!.FileName);
-        await Task.Delay(200);
-        session.Pump();
         Assert.Equal(3, session.Editor().TextArea.Caret.Line);
         Assert.True(session.Editor().TextArea.IsFocused);
     }

@@ -115,12 +115,13 @@ public partial class FileExplorerViewModel : ViewModelBase
         }
         var name = (await _main.Dialogs.ShowInputDialogAsync("Nueva Carpeta"))?.Trim();
         if (string.IsNullOrEmpty(name)) return;
-        if (Directory.Exists(Path.Combine(folder, name)))
+        var path = Path.Combine(folder, name);
+        if (Directory.Exists(path))
         {
             _main.StatusMessage = $"Ya existe la carpeta {name}";
             return;
         }
-        Directory.CreateDirectory(Path.Combine(folder, name));
+        Directory.CreateDirectory(path);
         Refresh();
         _main.StatusMessage = $"Carpeta creada: {name}";
     }
