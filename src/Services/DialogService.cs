@@ -137,8 +137,9 @@ namespace DorvoVo.Services
                 // TrySetResult lets the Closed handler and the button handlers all fire without
                 // throwing. Only the first call decides the result.
                 var tcs = new TaskCompletionSource<bool>();
-                // Covers closing through the title bar, where no button handler runs.
-                dialog.Closed += (_, _) => tcs.TrySetResult(false);
+                // Covers closing through the title bar, where no button handler runs. Posted, so the
+                // confirm button's own result, set just after the close it causes, comes first.
+                dialog.Closed += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => tcs.TrySetResult(false));
                 confirmButton.Click += (_, _) => tcs.TrySetResult(true);
                 cancelButton.Click += (_, _) => tcs.TrySetResult(false);
                 dialog.Show();
@@ -639,8 +640,11 @@ namespace DorvoVo.Services
             }
             else
             {
-                // Show does not wait for the window, so result is returned while it is still null.
+                // Show does not wait for the window, so the close is awaited before result is read.
+                var closed = new TaskCompletionSource<bool>();
+                dialog.Closed += (_, _) => closed.TrySetResult(true);
                 dialog.Show();
+                await closed.Task;
             }
             return result;
         }

@@ -26,6 +26,14 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
                 continue;
             }
 
+            // Only declarations directly in a class body are fields; a local variable in a method
+            // sits a brace deeper.
+            var before = code[..match.Index];
+            if (before.Count(c => c == '{') - before.Count(c => c == '}') != 1)
+            {
+                continue;
+            }
+
             var type = match.Groups["type"].Value.Trim();
             var name = match.Groups["name"].Value.Trim();
 
@@ -60,7 +68,8 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
                 Type = type,
                 Name = name,
                 HasGetter = hasGetter,
-                HasSetter = hasSetter
+                // A final field takes no setter, so it counts as having one.
+                HasSetter = hasSetter || modifiers.Contains("final")
             });
         }
 
@@ -225,9 +234,9 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
         }
 
         var className = classMatch.Groups[1].Value;
-        // Only a public constructor with no parameters counts as existing. A protected or private
-        // one does not block generation.
-        var constructorPattern = new Regex($@"\bpublic\s+{Regex.Escape(className)}\s*\(\s*\)", RegexOptions.Compiled);
+        // A constructor with no parameters counts as existing whatever its access, since a second
+        // one would not compile. "new X()" is a call, not a declaration.
+        var constructorPattern = new Regex($@"(?<!\bnew\s+)\b{Regex.Escape(className)}\s*\(\s*\)", RegexOptions.Compiled);
         if (constructorPattern.IsMatch(code))
         {
             return code;
@@ -271,10 +280,10 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
         }
 
         var parametersList = string.Join(", ", selectedFields.Select(f => $"{f.Type} {f.Name}"));
-        // Detects an existing constructor whose parameter types and names match the selection in
-        // the same order. Whitespace between them may vary. The same types under other names do
-        // not count as a match.
-        var constructorPatternStr = $@"\bpublic\s+{Regex.Escape(className)}\s*\(\s*" + string.Join(@"\s*,\s*", selectedFields.Select(f => Regex.Escape(f.Type) + @"\s+" + Regex.Escape(f.Name))) + @"\s*\)";
+        // Detects an existing constructor, of any access, whose parameter types match the selection
+        // in the same order, under any names, since Java tells constructors apart by types alone.
+        // Whitespace between them may vary.
+        var constructorPatternStr = $@"\b{Regex.Escape(className)}\s*\(\s*" + string.Join(@"\s*,\s*", selectedFields.Select(f => Regex.Escape(f.Type) + @"\s+[A-Za-z0-9_]+")) + @"\s*\)";
         var constructorPattern = new Regex(constructorPatternStr, RegexOptions.Compiled);
         
         if (constructorPattern.IsMatch(code))

@@ -62,14 +62,14 @@ public class GeneratorTests
         return dialog;
     }
 
-    private static async Task Press(Session session, string content, bool closes = true)
+    private static async Task Press(Session session, string content, bool closes = true, Window? loose = null)
     {
-        var dialog = await Dialog(session);
+        var dialog = loose ?? await Dialog(session);
         var button = dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content);
         var point = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), dialog)!.Value;
         dialog.MouseDown(point, MouseButton.Left);
         dialog.MouseUp(point, MouseButton.Left);
-        if (closes) await Session.Until(() => session.Window.OwnedWindows.Count == 0);
+        if (closes) await Session.Until(() => session.Window.OwnedWindows.Count == 0 && !dialog.IsVisible);
     }
 
     [AvaloniaFact]
@@ -151,6 +151,42 @@ public class GeneratorTests
         Assert.Contains("public Persona() {", editor.Text);
     }
 
+    private const string Cuenta =
+        "public class Cuenta {\n" +
+        "    private final String id;\n" +
+        "    private int saldo;\n" +
+        "\n" +
+        "    private Cuenta() {\n" +
+        "        this.id = \"x\";\n" +
+        "    }\n" +
+        "\n" +
+        "    Cuenta(String codigo, int inicial) {\n" +
+        "        this.id = codigo;\n" +
+        "        this.saldo = inicial;\n" +
+        "    }\n" +
+        "\n" +
+        "    int doble() {\n" +
+        "        int total;\n" +
+        "        total = saldo * 2;\n" +
+        "        return total;\n" +
+        "    }\n" +
+        "}\n";
+
+    [Fact]
+    public void Final_fields_locals_and_existing_constructors_get_nothing_that_would_not_compile()
+    {
+        var generator = new JavaCodeGeneratorService();
+        var fields = generator.AnalyzeClassFields(Cuenta);
+        Assert.Equal(new[] { "id", "saldo" }, fields.Select(f => f.Name));
+        var code = generator.GenerateGettersAndSetters(Cuenta, out int count);
+        Assert.Equal(3, count);
+        Assert.DoesNotContain("setId", code);
+        Assert.Equal(Cuenta, generator.GenerateEmptyConstructor(Cuenta, out bool generated));
+        Assert.False(generated);
+        Assert.Equal(Cuenta, generator.GenerateConstructorWithFields(Cuenta, fields, out generated));
+        Assert.False(generated);
+    }
+
     [Theory]
     [InlineData("interface Forma { int lados(); }")]
     [InlineData("")]
@@ -202,5 +238,22 @@ public class GeneratorTests
         var help = dialogs.ShowSnippetsHelpDialogAsync();
         await Press(session, "Entendido");
         await help;
+
+        // With no main window to own them, the dialogs open on their own and still wait for the choice.
+        Window? loose = null;
+        using (Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => loose = w))
+        {
+            TestAppBuilder.Lifetime.MainWindow = null;
+            confirm = dialogs.ShowConfirmationDialogAsync("¿Seguro?", "Se perderán los cambios", "Sí", "No");
+            session.Pump();
+            await Press(session, "Sí", loose: loose);
+            Assert.True(await confirm);
+            var fields = dialogs.ShowFieldSelectionDialogAsync("Campos", "Marca", new List<JavaFieldInfo> { new() { Type = "int", Name = "x" } });
+            session.Pump();
+            Assert.False(fields.IsCompleted);
+            await Press(session, "Generar", loose: loose);
+            Assert.Equal("x", Assert.Single((await fields)!).Name);
+        }
+        TestAppBuilder.Lifetime.MainWindow = session.Window;
     }
 }
