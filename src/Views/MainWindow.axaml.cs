@@ -273,10 +273,14 @@ public partial class MainWindow : Avalonia.Controls.Window
 
     private void LoadHighlighting()
     {
-        // The definitions are static and loaded once for the process. If either file fails, the
-        // catch leaves them null or partly set, editors get no colouring, and the theme handler is
-        // not subscribed.
-        if (_javaLight != null && _javaDark != null) return;
+        // The definitions are static and loaded once for the process; a later window only
+        // subscribes its theme handler. If either file fails, the catch leaves them null or partly
+        // set, editors get no colouring, and the theme handler is not subscribed.
+        if (_javaLight != null && _javaDark != null)
+        {
+            if (Avalonia.Application.Current != null) Avalonia.Application.Current.ActualThemeVariantChanged += _themeChangedHandler;
+            return;
+        }
         try
         {
             using var rs = AssetLoader.Open(new Uri("avares://DorvoVo/Resources/JavaDark.xshd"));
@@ -408,13 +412,12 @@ public partial class MainWindow : Avalonia.Controls.Window
                 }
             };
 
+            // The editor keeps its one-time setup, its search panel and its margin, so loading it
+            // again does not add them twice.
             editor.Unloaded += (s, args) =>
             {
                 _detachingEditors.Add(editor);
-                _initializedEditors.Remove(editor);
                 _restoringEditors.Remove(editor);
-                _searchPanels.Remove(editor);
-                _bookmarkMargins.Remove(editor);
                 if (_activeEditor == editor) _activeEditor = null;
             };
 
