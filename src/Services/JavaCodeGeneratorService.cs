@@ -26,10 +26,7 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
                 continue;
             }
 
-            // Only declarations directly in a class body are fields; a local variable in a method
-            // sits a brace deeper.
-            var before = code[..match.Index];
-            if (before.Count(c => c == '{') - before.Count(c => c == '}') != 1)
+            if (!IsInClassBody(code, match.Index))
             {
                 continue;
             }
@@ -503,7 +500,7 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
         int maxFieldEnd = -1;
         foreach (Match match in fieldMatches)
         {
-            if (match.Index >= startIdx && match.Index < endIdx)
+            if (match.Index >= startIdx && match.Index < endIdx && IsInClassBody(code, match.Index))
             {
                 int fieldEnd = match.Index + match.Length;
                 if (fieldEnd > maxFieldEnd)
@@ -644,6 +641,16 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
         // If the braces never balance, this falls back to the last '}' in the whole text. It
         // returns -1 when there is none.
         return code.LastIndexOf('}');
+    }
+
+    /// <summary>
+    /// Only declarations directly in a class body are fields; a local variable in a method sits a
+    /// brace deeper.
+    /// </summary>
+    private static bool IsInClassBody(string code, int index)
+    {
+        var before = code[..index];
+        return before.Count(c => c == '{') - before.Count(c => c == '}') == 1;
     }
 
     private static readonly Regex ClassNameRegex = new Regex(@"\bclass\s+([A-Za-z0-9_]+)", RegexOptions.Compiled);

@@ -185,6 +185,8 @@ public class GeneratorTests
         Assert.False(generated);
         Assert.Equal(Cuenta, generator.GenerateConstructorWithFields(Cuenta, fields, out generated));
         Assert.False(generated);
+        const string caja = "public class Caja {\n    int ancho;\n\n    int area() {\n        int total;\n        return total;\n    }\n}\n";
+        Assert.Contains("    int ancho;\n\n    public Caja() {\n    }\n", generator.GenerateEmptyConstructor(caja, out _));
     }
 
     [Theory]
