@@ -11,13 +11,13 @@ namespace DorvoVo.Views
 {
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_3
+        private partial class Templates
         {
             /// <summary>
             /// Builds the editor pane and its right-click menu in code, returning the TextEditor as
             /// the template root; the window's handlers are wired through the root object.
             /// </summary>
-            public static object Build_5(IServiceProvider serviceProvider)
+            public static object BuildEditor(IServiceProvider serviceProvider)
             {
                 var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider));
                 var root = (MainWindow)rootProvider.RootObject;

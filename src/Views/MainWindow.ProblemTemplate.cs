@@ -10,9 +10,9 @@ namespace DorvoVo.Views
 {
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_3
+        private partial class Templates
         {
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildProblemItem(IServiceProvider serviceProvider)
             {
                 // The icon and warning columns size to their content, and the third column takes
                 // the remaining width.
@@ -39,7 +39,7 @@ namespace DorvoVo.Views
                 var warningText = new TextBlock
                 {
                     FontWeight = FontWeight.SemiBold,
-                    Foreground = new ImmutableSolidColorBrush(4292617766u),
+                    Foreground = new ImmutableSolidColorBrush(0xFFDC2626),
                     Margin = new Thickness(0.0, 0.0, 12.0, 0.0),
                     VerticalAlignment = VerticalAlignment.Center
                 };
