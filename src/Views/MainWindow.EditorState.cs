@@ -198,12 +198,12 @@ public partial class MainWindow : Window
         finally
         {
             // Re-enable tracking after restoration completes
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 // Posted at Background rather than removed at once, so caret and scroll events
                 // raised by this restore still see the editor as restoring and are not captured.
                 _restoringEditors.Remove(editor);
-            }, global::Avalonia.Threading.DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
         }
     }
 
@@ -213,8 +213,8 @@ public partial class MainWindow : Window
         {
             // Applied twice at different priorities. ApplyEditorState clamps and can be repeated,
             // so a second pass only sets the same state again.
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), global::Avalonia.Threading.DispatcherPriority.Render);
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), global::Avalonia.Threading.DispatcherPriority.Loaded);
+            Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), DispatcherPriority.Render);
+            Dispatcher.UIThread.Post(() => ApplyEditorState(editor, docVm), DispatcherPriority.Loaded);
         }
 
         // A height of 0 means the editor has not been laid out yet, so restoring waits for the
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        EventHandler<Avalonia.Controls.SizeChangedEventArgs>? sizeHandler = null;
+        EventHandler<SizeChangedEventArgs>? sizeHandler = null;
         sizeHandler = (s, e) =>
         {
             if (e.NewSize.Height > 0)
