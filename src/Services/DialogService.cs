@@ -788,26 +788,26 @@ namespace DorvoVo.Services
 
             // Fixed widths of 110 and 150 keep the keyword and description columns aligned across
             // rows. The example takes the remaining width.
-            var grid1 = new Grid
+            var snippetGrid = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("110, 150, *")
             };
 
             // Incremented after each use, so the eleven calls fill rows 0 through 10 in order.
-            int row1 = 0;
-            AddSnippetRow(grid1, row1++, "sout + Tab", "Imprimir por consola", "System.out.println();");
-            AddSnippetRow(grid1, row1++, "serr + Tab", "Imprimir error", "System.err.println();");
-            AddSnippetRow(grid1, row1++, "main + Tab", "Método principal", "public static void main(String[] args)");
-            AddSnippetRow(grid1, row1++, "psvm + Tab", "Método principal", "public static void main(String[] args)");
-            AddSnippetRow(grid1, row1++, "for / fori", "Bucle for con contador", "for (int i = 0; i < 10; i++)");
-            AddSnippetRow(grid1, row1++, "fore / foreach", "Bucle for-each", "for (Object item : collection)");
-            AddSnippetRow(grid1, row1++, "while + Tab", "Bucle while", "while (condition) { }");
-            AddSnippetRow(grid1, row1++, "dowhile + Tab", "Bucle do-while", "do { } while (condition);");
-            AddSnippetRow(grid1, row1++, "ifelse + Tab", "Condicional if-else", "if (condition) { } else { }");
-            AddSnippetRow(grid1, row1++, "trycatch + Tab", "Captura de errores", "try { } catch (Exception e) { }");
-            AddSnippetRow(grid1, row1++, "switch + Tab", "Estructura switch", "switch (variable) { case ... }");
+            int snippetRow = 0;
+            AddSnippetRow(snippetGrid, snippetRow++, "sout + Tab", "Imprimir por consola", "System.out.println();");
+            AddSnippetRow(snippetGrid, snippetRow++, "serr + Tab", "Imprimir error", "System.err.println();");
+            AddSnippetRow(snippetGrid, snippetRow++, "main + Tab", "Método principal", "public static void main(String[] args)");
+            AddSnippetRow(snippetGrid, snippetRow++, "psvm + Tab", "Método principal", "public static void main(String[] args)");
+            AddSnippetRow(snippetGrid, snippetRow++, "for / fori", "Bucle for con contador", "for (int i = 0; i < 10; i++)");
+            AddSnippetRow(snippetGrid, snippetRow++, "fore / foreach", "Bucle for-each", "for (Object item : collection)");
+            AddSnippetRow(snippetGrid, snippetRow++, "while + Tab", "Bucle while", "while (condition) { }");
+            AddSnippetRow(snippetGrid, snippetRow++, "dowhile + Tab", "Bucle do-while", "do { } while (condition);");
+            AddSnippetRow(snippetGrid, snippetRow++, "ifelse + Tab", "Condicional if-else", "if (condition) { } else { }");
+            AddSnippetRow(snippetGrid, snippetRow++, "trycatch + Tab", "Captura de errores", "try { } catch (Exception e) { }");
+            AddSnippetRow(snippetGrid, snippetRow++, "switch + Tab", "Estructura switch", "switch (variable) { case ... }");
 
-            scrollPanel.Children.Add(grid1);
+            scrollPanel.Children.Add(snippetGrid);
 
             scrollPanel.Children.Add(new Border
             {

@@ -45,8 +45,7 @@ public class JavaCodeGeneratorService : IJavaCodeGeneratorService
             {
                 // Capitalizes only the first character, so "count" becomes "Count". A name is
                 // never empty at this point because of the check above.
-                var capitalized = char.ToUpperInvariant(n[0]) + n[1..];
-                return capitalized;
+                return char.ToUpperInvariant(n[0]) + n[1..];
             }
 
             var propertyName = GetPropertyName(name);

@@ -283,13 +283,13 @@ public partial class MainWindow : Avalonia.Controls.Window
         }
         try
         {
-            using var rs = AssetLoader.Open(new Uri("avares://DorvoVo/Resources/JavaDark.xshd"));
-            using var tr = new XmlTextReader(rs);
-            _javaDark = HighlightingLoader.Load(tr, HighlightingManager.Instance);
+            using var darkStream = AssetLoader.Open(new Uri("avares://DorvoVo/Resources/JavaDark.xshd"));
+            using var darkReader = new XmlTextReader(darkStream);
+            _javaDark = HighlightingLoader.Load(darkReader, HighlightingManager.Instance);
 
-            using var rs2 = AssetLoader.Open(new Uri("avares://DorvoVo/Resources/JavaLight.xshd"));
-            using var tr2 = new XmlTextReader(rs2);
-            _javaLight = HighlightingLoader.Load(tr2, HighlightingManager.Instance);
+            using var lightStream = AssetLoader.Open(new Uri("avares://DorvoVo/Resources/JavaLight.xshd"));
+            using var lightReader = new XmlTextReader(lightStream);
+            _javaLight = HighlightingLoader.Load(lightReader, HighlightingManager.Instance);
 
             if (Avalonia.Application.Current != null && _themeChangedHandler != null)
             {
